@@ -139,12 +139,17 @@ public sealed class InMemoryAgentSessionStore : IAgentSessionQueries, IAgentSess
             _current.Remove(owner);
     }
 
-    /// <summary>Adds a message; the first user message's first line becomes the session's title.</summary>
+    /// <summary>
+    /// Adds a message; the first user message's first line becomes the session's title. A deleted
+    /// session takes nothing.
+    /// </summary>
     public void Add(Guid id, AgentMessage message)
     {
         lock (_lock)
         {
-            Entry entry = Find(id);
+            if (!_sessions.TryGetValue(id, out Entry? entry))
+                return;
+
             entry.Messages.Add(message);
             entry.DateLastActivity = DateTimeOffset.Now;
 

@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using TELTATRO.Agents.Client.CommandLine;
 using TELTATRO.Agents.Client.Widget.Models;
@@ -14,6 +15,11 @@ public static class TestHost
 {
     public static readonly AgentOwnerKey Owner = new("Item", "1");
 
+    /// <summary>A script line that waits until the test calls Release.</summary>
+    public const string WaitForRelease = "while [ ! -f go ]; do sleep 0.05; done";
+
+    public static void Release(CommandLineSettings settings) => File.WriteAllText(Path.Combine(settings.WorkingDirectory, "go"), "");
+
     /// <summary>A folder of its own with an executable agent.sh whose body is the given script.</summary>
     public static CommandLineSettings Agent(string script, string? model = null)
     {
@@ -22,13 +28,13 @@ public static class TestHost
         File.WriteAllText(command, "#!/bin/sh\n" + script + "\n");
         File.SetUnixFileMode(command, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        return new CommandLineSettings(command, model, Path.Combine(folder, "work"));
+        return new CommandLineSettings(command, model, Directory.CreateDirectory(Path.Combine(folder, "work")).FullName);
     }
 
-    public static ServiceProvider Services(CommandLineSettings settings, Action<IServiceCollection>? host = null, bool isReady = true)
+    public static ServiceProvider Services(CommandLineSettings settings, Action<IServiceCollection>? host = null, IAgentChatReadiness? readiness = null)
     {
         ServiceCollection services = new();
-        services.AddSingleton<IAgentChatReadiness>(new Readiness(isReady, isReady ? null : "The agent program is missing."));
+        services.AddSingleton(readiness ?? new Readiness(true));
         host?.Invoke(services);
         services.AddCommandLineDriver(settings);
         services.AddCommandLineChatClient();
@@ -39,15 +45,26 @@ public static class TestHost
     public static CommandLineChatClient Client(ServiceProvider services, AgentOwnerKey? owner = null)
         => services.GetRequiredService<CommandLineChatClientFactory>().Create(owner ?? Owner);
 
-    /// <summary>Reads a stream to its end, failing when it does not end within ten seconds.</summary>
-    public static async Task<List<ChatStreamEvent>> ReadAll(System.Threading.Channels.ChannelReader<ChatStreamEvent> stream)
+    /// <summary>
+    /// Reads a stream until an event of the given type, or to its end when none is given; fails
+    /// when that takes more than ten seconds.
+    /// </summary>
+    public static async Task<List<ChatStreamEvent>> ReadAll(ChannelReader<ChatStreamEvent> stream, ChatStreamEventType? until = null)
     {
         List<ChatStreamEvent> events = new();
         using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(10));
 
         await foreach (ChatStreamEvent streamEvent in stream.ReadAllAsync(timeout.Token))
+        {
             events.Add(streamEvent);
+
+            if (streamEvent.Type == until)
+                break;
+        }
 
         return events;
     }
+
+    public static string TextOf(IEnumerable<ChatStreamEvent> events)
+        => string.Concat(events.Where(e => e.Type == ChatStreamEventType.Text).Select(e => e.Content));
 }
