@@ -117,7 +117,7 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
         if (_client is null || _view is null || !_view.CanSend) return;
         // Sets the media on the client before sending. This lasts only until the next parameter
         // set, which puts MediaPaths back.
-        _client.SelectedMediaPaths = mediaPaths;
+        _client.SelectedMediaPaths = mediaPaths ?? Array.Empty<string>();
         await _view.Send(prompt, mediaPaths);
     }
 

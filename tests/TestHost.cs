@@ -31,16 +31,18 @@ public static class TestHost
         return new CommandLineSettings(command, model, Directory.CreateDirectory(Path.Combine(folder, "work")).FullName);
     }
 
-    public static ServiceProvider Services(CommandLineSettings settings, Action<IServiceCollection>? host = null, IAgentChatReadiness? readiness = null)
+    /// <summary>The host's registrations: its readiness and own parts, then the driver and the chat client.</summary>
+    public static IServiceCollection Join(IServiceCollection services, CommandLineSettings settings, Action<IServiceCollection>? host = null, IAgentChatReadiness? readiness = null)
     {
-        ServiceCollection services = new();
         services.AddSingleton(readiness ?? new Readiness(true));
         host?.Invoke(services);
         services.AddCommandLineDriver(settings);
-        services.AddCommandLineChatClient();
 
-        return services.BuildServiceProvider();
+        return services.AddCommandLineChatClient();
     }
+
+    public static ServiceProvider Services(CommandLineSettings settings, Action<IServiceCollection>? host = null, IAgentChatReadiness? readiness = null)
+        => Join(new ServiceCollection(), settings, host, readiness).BuildServiceProvider();
 
     public static CommandLineChatClient Client(ServiceProvider services, AgentOwnerKey? owner = null)
         => services.GetRequiredService<CommandLineChatClientFactory>().Create(owner ?? Owner);
