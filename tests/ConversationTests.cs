@@ -14,12 +14,6 @@ public class ConversationTests
 {
     private static readonly AgentOwnerKey Other = new("Item", "2");
 
-    private static async Task<string> Sent(CommandLineChatClient client, string text)
-    {
-        await ReadAll(client.SendMessage(text));
-        return client.CurrentConversationID!;
-    }
-
     [Fact]
     public void APromptNamesOnlyTheFilesThatAreNotBlank()
     {

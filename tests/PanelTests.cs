@@ -44,8 +44,7 @@ public class PanelTests : BunitContext
     private async Task<string> Sent(AgentOwnerKey owner, string text)
     {
         using CommandLineChatClient client = Services.GetRequiredService<CommandLineChatClientFactory>().Create(owner);
-        await ReadAll(client.SendMessage(text));
-        return client.CurrentConversationID!;
+        return await TestHost.Sent(client, text);
     }
 
     [Fact]

@@ -67,6 +67,13 @@ public static class TestHost
         return events;
     }
 
+    /// <summary>Sends a message, reads its reply to the end, and gives the conversation it went to.</summary>
+    public static async Task<string> Sent(CommandLineChatClient client, string text)
+    {
+        await ReadAll(client.SendMessage(text));
+        return client.CurrentConversationID!;
+    }
+
     public static string TextOf(IEnumerable<ChatStreamEvent> events)
         => string.Concat(events.Where(e => e.Type == ChatStreamEventType.Text).Select(e => e.Content));
 }
