@@ -95,13 +95,14 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
     private ChatLoadFailure? _loadFailure;
 
     /// <summary>
-    /// Stays null until the first history read finishes, and the render shows the loading hint
-    /// until then.
+    /// Stays null until the first history read finishes, and again while a new owner's history
+    /// is read, and the render shows the loading hint until then.
     /// </summary>
     private CommandLineChatClient? _client;
     private ChatPanelView? _view;
     private IList<WelcomeAction> _welcomeActions = new List<WelcomeAction>();
     private IReadOnlyList<string> _chips = Array.Empty<string>();
+    private bool _isDisposed;
 
     /// <summary>Whether the embedded view can send right now (host composers use this).</summary>
     public bool CanSendNow => _view?.CanSend ?? false;
@@ -123,8 +124,8 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-    // On the first open, OnParametersSetAsync assigns the client only after OpenHistory returns,
-    // so the loading hint covers the whole first read.
+    // OnParametersSetAsync assigns the client only after OpenHistory returns, so the loading hint
+    // covers the whole read, on the first open and after an owner switch.
     if (_client is null)
     {
         __builder.AddMarkupContent(0, "<p class=\"b3chat-hint\">Loading the conversation&hellip;</p>");
@@ -238,12 +239,22 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
         // the open client and its loaded history.
         if (_client is null || _client.Owner != Owner)
         {
-            // The old client is disposed before the new one opens its history.
+            // The old client is disposed and let go before the new one opens its history, so
+            // nothing renders or sends with it meanwhile.
             _client?.Dispose();
+            _client = null;
+            _view = null;
             CommandLineChatClient created = ClientFactory.Create(Owner);
             // The history opens before the client is stored, so the view never receives a client
             // that has not finished loading.
             await OpenHistory(created);
+            // A panel disposed, or switched to yet another owner, during the read never stores
+            // this client, so it is disposed here.
+            if (_isDisposed || created.Owner != Owner)
+            {
+                created.Dispose();
+                return;
+            }
             created.HistoryCleared += OnClientHistoryCleared;
             _client = created;
         }
@@ -282,5 +293,9 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
     /// <summary>
     /// Only the client is disposed here, because the renderer disposes the child view itself.
     /// </summary>
-    public void Dispose() => _client?.Dispose();
+    public void Dispose()
+    {
+        _isDisposed = true;
+        _client?.Dispose();
+    }
 }

@@ -61,9 +61,15 @@ public class PanelTests : BunitContext
         opened.SetResult();
         cut.WaitForAssertion(() => Assert.Equal(["Hi", "Hello back"], cut.FindAll(".chat-message").Select(m => m.TextContent.Trim())));
 
+        TaskCompletionSource switched = new();
+        queries.Gate = switched.Task;
         cut.Render(parameters => parameters.Add(panel => panel.Owner, Other).Add(panel => panel.Persona, "Business").Add(panel => panel.QuickPrompts, ["Plan the day"]));
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".chat-message")));
-        Assert.Equal("Plan the day", cut.Find(".chat-welcome-action").TextContent);
+        Assert.Contains("Loading the conversation", cut.Markup);
+        Assert.False(cut.Instance.CanSendNow);
+
+        switched.SetResult();
+        cut.WaitForAssertion(() => Assert.Equal("Plan the day", cut.Find(".chat-welcome-action").TextContent));
+        Assert.Empty(cut.FindAll(".chat-message"));
         Assert.Empty(cut.FindAll(".chat-quick-prompt"));
     }
 
