@@ -12,7 +12,6 @@ using TELTATRO.Agents.Drivers;
 using TELTATRO.Agents.Drivers.Attachments;
 using TELTATRO.Agents.Drivers.CommandLine;
 using TELTATRO.Agents.Drivers.CommandLine.Sessions;
-using ChannelTask = System.Threading.Tasks.Task;
 
 namespace TELTATRO.Agents.Client.CommandLine
 {
@@ -274,7 +273,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 			_ = PickUpStartedTurn();
 		}
 
-		private async ChannelTask PickUpStartedTurn()
+		private async Task PickUpStartedTurn()
 		{
 			try
 			{
@@ -313,7 +312,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 		public ChannelReader<ChatStreamEvent> TakeRunningTurn()
 			=> Interlocked.Exchange(ref _resumedTurn, null);
 
-		protected override async ChannelTask StreamTurn(ChatTurnInput input, ChannelWriter<ChatStreamEvent> writer, StringBuilder responseText, CancellationToken ct)
+		protected override async Task StreamTurn(ChatTurnInput input, ChannelWriter<ChatStreamEvent> writer, StringBuilder responseText, CancellationToken ct)
 		{
 			ObjectDisposedException.ThrowIf(IsDisposed, this);
 
@@ -400,7 +399,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 		/// from the coordinator's own log, and events that arrive meanwhile are never
 		/// shown twice. Cancelling stops the agent.
 		/// </summary>
-		private async ChannelTask FollowRunningTurn(ChannelWriter<ChatStreamEvent> writer, StringBuilder responseText, CancellationToken ct)
+		private async Task FollowRunningTurn(ChannelWriter<ChatStreamEvent> writer, StringBuilder responseText, CancellationToken ct)
 		{
 			Action<string> setStatus = CaptureTurnStatus();
 			Channel<AgentEvent> arrivals = Channel.CreateUnbounded<AgentEvent>();
@@ -652,7 +651,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 		public override Task<List<VoiceInfo>> LoadVoices(string codesCsv, CancellationToken ct = default)
 			=> Task.FromResult(new List<VoiceInfo>());
 
-		protected override async ChannelTask DeleteStoredConversation(string conversationID, CancellationToken ct)
+		protected override async Task DeleteStoredConversation(string conversationID, CancellationToken ct)
 		{
 			Guid sessionID = ParseSessionID(conversationID);
 			// Read before the deletion, since nothing is known about the session afterwards.
@@ -678,7 +677,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 		/// Removes a deleted conversation's attached files; a failure is only logged,
 		/// since the conversation itself is already gone.
 		/// </summary>
-		private async ChannelTask DeleteAttachmentFolder(AgentOwnerKey owner, string conversationID, CancellationToken ct)
+		private async Task DeleteAttachmentFolder(AgentOwnerKey owner, string conversationID, CancellationToken ct)
 		{
 			try
 			{
@@ -778,7 +777,7 @@ namespace TELTATRO.Agents.Client.CommandLine
 		/// store, dropping a trailing failure line when asked. The screen is only
 		/// changed while this turn is the one on it.
 		/// </summary>
-		private async ChannelTask ShowStoredConversation(bool dropFailureLine)
+		private async Task ShowStoredConversation(bool dropFailureLine)
 		{
 			AgentSession current = await _parts.Sessions.Current(Owner).ConfigureAwait(false);
 
