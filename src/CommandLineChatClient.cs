@@ -357,26 +357,24 @@ namespace TELTATRO.Agents.Client.CommandLine
 			}
 
 			// The reply belongs to whichever session is current once the turn is sent.
-			AgentSession left = await _parts.Sessions.Current(Owner).ConfigureAwait(false);
+			AgentSession current = await _parts.Sessions.Current(Owner).ConfigureAwait(false);
 
-			if (left != null)
-				FollowTurnConversation(left.ID.ToString());
+			if (current != null)
+				FollowTurnConversation(current.ID.ToString());
 
 			if (terminal?.Kind == AgentEventKind.stopped)
 				ThrowStopped(ct);
 
 			if (terminal?.Kind == AgentEventKind.failed)
 			{
-				AgentEvent failed = terminal;
-
 				// What the turn itself ended with, as a note rather than a driver
 				// error: the reply is gone, the chat is not, and sending again is
 				// the remedy — or, when the system was unavailable, waiting.
 				await writer.WriteAsync(new ChatStreamEvent
 				{
 					Type = ChatStreamEventType.Note,
-					ErrorMessage = FailureText(failed),
-					IsRetryable = failed.IsRetryable
+					ErrorMessage = FailureText(terminal),
+					IsRetryable = terminal.IsRetryable
 				}, CancellationToken.None).ConfigureAwait(false);
 
 				// What the agent said before failing is kept with the turn.
