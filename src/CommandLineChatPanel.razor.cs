@@ -4,6 +4,7 @@ using TELTATRO.Agents.Drivers.CommandLine.Sessions;
 using TELTATRO.Agents.Client.Widget;
 using TELTATRO.Agents.Client.Widget.ChatPanel;
 using TELTATRO.Agents.Client.Widget.Models;
+using TELTATRO.Agents.Core;
 using TELTATRO.Common.Logging;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -122,74 +123,74 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
         await _view.Send(prompt, mediaPaths);
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-    // OnParametersSetAsync assigns the client only after OpenHistory returns, so the loading hint
-    // covers the whole read, on the first open and after an owner switch.
-    if (_client is null)
-    {
-        __builder.AddMarkupContent(0, "<p class=\"b3chat-hint\">Loading the conversation&hellip;</p>");
-    }
-    else
-    {
-        __builder.OpenComponent<ChatPanelView>(1);
-        __builder.AddComponentParameter(2, "AgentChatClient", (global::TELTATRO.Agents.Client.Widget.Services.IAgentChatClient)(_client));
-        __builder.AddComponentParameter(3, "Persona", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Persona));
-        __builder.AddComponentParameter(4, "Title", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
-        __builder.AddComponentParameter(5, "Theme", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Theme));
-        __builder.AddComponentParameter(6, "MessageLayout", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::TELTATRO.Agents.Client.Widget.ChatMessageLayout>(MessageLayout));
-        __builder.AddComponentParameter(7, "IconSet", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::TELTATRO.Agents.Client.Widget.ChatIconSet>(IconSet));
+        // OnParametersSetAsync assigns the client only after OpenHistory returns, so the loading hint
+        // covers the whole read, on the first open and after an owner switch.
+        if (_client is null)
+        {
+            builder.AddMarkupContent(0, "<p class=\"b3chat-hint\">Loading the conversation&hellip;</p>");
+        }
+        else
+        {
+            builder.OpenComponent<ChatPanelView>(1);
+            builder.AddComponentParameter(2, "AgentChatClient", _client);
+            builder.AddComponentParameter(3, "Persona", Persona);
+            builder.AddComponentParameter(4, "Title", Title);
+            builder.AddComponentParameter(5, "Theme", Theme);
+            builder.AddComponentParameter(6, "MessageLayout", MessageLayout);
+            builder.AddComponentParameter(7, "IconSet", IconSet);
 
-        // This panel never offers the block catalog, whatever the host sets.
-        __builder.AddComponentParameter(8, "ShowBlockCatalog", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(false));
-        __builder.AddComponentParameter(9, "ShowModelPicker", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(ShowModelPicker));
-        __builder.AddComponentParameter(10, "WelcomeActions", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IList<global::TELTATRO.Agents.Client.Widget.ChatPanel.WelcomeAction>>(_welcomeActions));
-        __builder.AddComponentParameter(11, "QuickPrompts", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<string>>(_chips));
-        __builder.AddComponentParameter(12, "Placeholder", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Placeholder));
-        __builder.AddComponentParameter(13, "EmptyText", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(EmptyText));
-        __builder.AddComponentParameter(14, "ComposerHint", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ComposerHint));
-        __builder.AddComponentParameter(15, "ComposerMinLines", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(ComposerMinLines));
+            // This panel never offers the block catalog, whatever the host sets.
+            builder.AddComponentParameter(8, "ShowBlockCatalog", false);
+            builder.AddComponentParameter(9, "ShowModelPicker", ShowModelPicker);
+            builder.AddComponentParameter(10, "WelcomeActions", _welcomeActions);
+            builder.AddComponentParameter(11, "QuickPrompts", _chips);
+            builder.AddComponentParameter(12, "Placeholder", Placeholder);
+            builder.AddComponentParameter(13, "EmptyText", EmptyText);
+            builder.AddComponentParameter(14, "ComposerHint", ComposerHint);
+            builder.AddComponentParameter(15, "ComposerMinLines", ComposerMinLines);
 
-        __builder.AddComponentParameter(16, "HideRecoveredToolFailures", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(HideRecoveredToolFailures));
-        __builder.AddComponentParameter(17, "HeaderActions", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.RenderFragment?>(HeaderActions));
-        // Takes the panel's own strip rather than the AboveComposer parameter, so the read-only
-        // note always comes before the host's content.
-        __builder.AddComponentParameter(18, "AboveComposer", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.RenderFragment?>(ComposerTop));
-        __builder.AddComponentParameter(19, "Notices", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.RenderFragment?>(Notices));
-        __builder.AddComponentParameter(20, "OnTurnStateChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::TELTATRO.Agents.Client.Widget.Models.ChatTurnState>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::TELTATRO.Agents.Client.Widget.Models.ChatTurnState>(this, OnTurnStateChanged)));
+            builder.AddComponentParameter(16, "HideRecoveredToolFailures", HideRecoveredToolFailures);
+            builder.AddComponentParameter(17, "HeaderActions", HeaderActions);
+            // Takes the panel's own strip rather than the AboveComposer parameter, so the read-only
+            // note always comes before the host's content.
+            builder.AddComponentParameter(18, "AboveComposer", ComposerTop);
+            builder.AddComponentParameter(19, "Notices", Notices);
+            builder.AddComponentParameter(20, "OnTurnStateChanged", OnTurnStateChanged);
 
-        __builder.AddComponentParameter(21, "OnStreamingChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<bool>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, OnStreamingChanged)));
-        __builder.AddComponentParameter(22, "OnTurnFinished", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::TELTATRO.Agents.Client.Widget.Models.ChatTurnOutcome>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::TELTATRO.Agents.Client.Widget.Models.ChatTurnOutcome>(this, OnTurnFinished)));
-        // The attachment limits are fixed to the command-line set and are not a parameter.
-        __builder.AddComponentParameter(23, "AttachmentLimits", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::TELTATRO.Agents.Core.AttachmentLimits>(global::TELTATRO.Agents.Core.AttachmentLimits.CommandLine));
-        __builder.AddComponentParameter(24, "LoadFailure", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::TELTATRO.Agents.Client.Widget.Models.ChatLoadFailure>(_loadFailure));
-        __builder.AddComponentParameter(25, "OnRetryLoad", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, RetryLoad)));
-        // Kind and ID are joined by a colon, so each owner keeps its own draft and switching
-        // owners does not carry a half-typed message across.
-        __builder.AddComponentParameter(26, "DraftKey", (object?)$"{Owner.Kind}:{Owner.ID}");
+            builder.AddComponentParameter(21, "OnStreamingChanged", OnStreamingChanged);
+            builder.AddComponentParameter(22, "OnTurnFinished", OnTurnFinished);
+            // The attachment limits are fixed to the command-line set and are not a parameter.
+            builder.AddComponentParameter(23, "AttachmentLimits", AttachmentLimits.CommandLine);
+            builder.AddComponentParameter(24, "LoadFailure", _loadFailure);
+            builder.AddComponentParameter(25, "OnRetryLoad", EventCallback.Factory.Create(this, RetryLoad));
+            // Kind and ID are joined by a colon, so each owner keeps its own draft and switching
+            // owners does not carry a half-typed message across.
+            builder.AddComponentParameter(26, "DraftKey", $"{Owner.Kind}:{Owner.ID}");
 
-        // Keyed on the client's owner, so an owner switch builds a fresh view instead of reusing
-        // the old view's state.
-        __builder.SetKey(_client.Owner);
-        // CanSendNow and SendNow rely on this reference, so both stay inert until the view has
-        // rendered once.
-        __builder.AddComponentReferenceCapture(27, __value => _view = (global::TELTATRO.Agents.Client.Widget.ChatPanelView)__value);
-        __builder.CloseComponent();
-    }
+            // Keyed on the client's owner, so an owner switch builds a fresh view instead of reusing
+            // the old view's state.
+            builder.SetKey(_client.Owner);
+            // CanSendNow and SendNow rely on this reference, so both stay inert until the view has
+            // rendered once.
+            builder.AddComponentReferenceCapture(27, value => _view = (ChatPanelView)value);
+            builder.CloseComponent();
+        }
     }
 
     /// <summary>The panel's own top strip above the composer (read-only note, then the host's content).</summary>
-    private RenderFragment ComposerTop => __builder =>
+    private RenderFragment ComposerTop => builder =>
     {
         if (_client?.IsViewingRelatedConversation == true)
         {
-            __builder.OpenElement(28, "p");
-            __builder.AddAttribute(29, "class", "b3chat-hint b3chat-read-only-note");
-            __builder.AddContent(30, "This conversation belongs to another chat of the same item. Start a new chat, or open one of this chat's conversations, to write here.");
-            __builder.CloseElement();
+            builder.OpenElement(28, "p");
+            builder.AddAttribute(29, "class", "b3chat-hint b3chat-read-only-note");
+            builder.AddContent(30, "This conversation belongs to another chat of the same item. Start a new chat, or open one of this chat's conversations, to write here.");
+            builder.CloseElement();
         }
         // Host content is added after the note and is shown whether or not the note appears.
-        __builder.AddContent(31, AboveComposer);
+        builder.AddContent(31, AboveComposer);
     };
 
     /// <summary>Loads the conversations; a FAILURE is kept distinct from an empty history.</summary>
