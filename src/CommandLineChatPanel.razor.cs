@@ -186,7 +186,7 @@ public class CommandLineChatPanel : ComponentBase, IDisposable
         {
             builder.OpenElement(28, "p");
             builder.AddAttribute(29, "class", "b3chat-hint b3chat-read-only-note");
-            builder.AddContent(30, "This conversation belongs to another chat of the same item. Start a new chat, or open one of this chat's conversations, to write here.");
+            builder.AddContent(30, CommandLineChatClient.RelatedConversationText);
             builder.CloseElement();
         }
         // Host content is added after the note and is shown whether or not the note appears.
